@@ -12,7 +12,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
   public class SmartGuardClient: IDisposable {
 
     // URL SmartGuard
-    public const String SMARTGUARD_API_URL = "https://smartguard.example/api";
+    public static String SMARTGUARD_API_URL => Settings.Default.SMARTGUARD_API_URL;
 
     // Токен авторизации в SmartGuard
     public static String SMARTGUARD_API_TOKEN = "YOUR_SMARTGUARD_API_TOKEN";

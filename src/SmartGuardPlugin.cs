@@ -45,7 +45,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
     {
         public const string PLUGIN_NAME = "SmartGuard";
         public const string PLUGIN_UUID = "PLUGIN-UUID-PLACEHOLDER";
-        public const string NATS_SERVER_URL = "nats://NATS_TOKEN_PLACEHOLDER@nats.example:4222";
+        public static string NATS_SERVER_URL => Properties.Settings.Default.NATS_SERVER_URL;
         public const string NATS_TOPIC_PREFIX = "smartguard";
         public const string NATS_COMMON_TOPIC = "syrveEvents";
         public const int OPERATION_CONFIRM_TIMEOUT_SECONDS = 60;
@@ -107,6 +107,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
             smartGuardClient = new SmartGuardClient(this);
 
             subscriptions.Push(new PluginButtons(this));
+            subscriptions.Push(new OrderEditButtons(this));
             StartThreadNATS();
             SubscribeOnSyrveEvents();
         }
@@ -586,5 +587,20 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
         public string telegramMessage { get; set; }
         public object details { get; set; }
         public bool writeToJournalOnly { get; set; }
+    }
+
+    internal class NATSTimeoutMessage
+    {
+        public NATSTimeoutMessage(string locale, string terminalId, bool approveTimeout)
+        {
+            this.locale = locale;
+            this.terminalId = terminalId;
+            this.approveTimeout = approveTimeout;
+        }
+
+        public string locale { get; set; }
+        public string terminalId { get; set; }
+        public string type { get; set; } = "timeout";
+        public bool approveTimeout { get; set; }
     }
 }
