@@ -2,4 +2,5 @@
 # Builds every project and runs all tests.
 set -eu
 cd "$(dirname "$0")"
-dotnet test SmartGuardPlugin.slnx
+dotnet build SmartGuardPlugin.slnx
+dotnet test SmartGuardPlugin.slnx --no-build
