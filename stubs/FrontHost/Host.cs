@@ -18,7 +18,7 @@ using Resto.Front.Api.UI;
 
 namespace FrontHost {
   public class Host: IOperationService, INotificationService, ILog, IViewManager, IRestaurant, ITerminalSettings {
-    public const string Usage = "order <table> <number> | add <product> <amount> <price> | delete-item <n> <removal type> [comment]"
+    const string Usage = "order <table> <number> | add <product> <amount> <price> | delete-item <n> <removal type> [comment]"
       + " | delete-order | cancel-bill | storno | menu [n] | closed-order [n] | quit";
 
     // One named thing of the host: the terminal, its group, the user, a product, a removal type.
