@@ -368,7 +368,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
             {
                 var orderItems = EventArgs.Item2;
                 var user = EventArgs.Item5;
-                var item = (IOrderProductItem)orderItems.FirstOrDefault();
+                var item = orderItems.OfType<IOrderProductItem>().FirstOrDefault();
                 var deletionMethod = EventArgs.Item4;
                 var order = EventArgs.Item1;
                 var details = new
@@ -381,9 +381,9 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
                     order = EventArgs.Item1.Number,
                     comment = deletionMethod.Comment,
                     removalType = deletionMethod.RemovalType.Name,
-                    itemName = item.Product.Name,
-                    itemAmount = item.Amount,
-                    itemSum = item.ResultSum
+                    itemName = item?.Product.Name,
+                    itemAmount = item?.Amount,
+                    itemSum = item?.ResultSum
                 };
                 return (details, this.l10n.GetString("tg-message-BeforeDeletePrintedItems"
                         , TranslationService.Args(
@@ -395,9 +395,9 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
                         "order", order.Number,
                         "comment", deletionMethod.Comment,
                         "removalType", deletionMethod.RemovalType.Name,
-                        "itemName", item.Product.Name,
-                        "itemAmount", item.Amount,
-                        "itemSum", item.ResultSum
+                        "itemName", item?.Product.Name,
+                        "itemAmount", item?.Amount,
+                        "itemSum", item?.ResultSum
                     )
                 ));
             }
@@ -502,8 +502,8 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
         {
             if (x is OrderDeletePrintedItemsArgs EventArgs)
             {
-                var orderItems = EventArgs.Item2.FirstOrDefault();
-                return ((IOrderProductItem)orderItems).ResultSum;
+                var orderItems = EventArgs.Item2.OfType<IOrderProductItem>().FirstOrDefault();
+                return orderItems?.ResultSum ?? 0;
             }
             Console.WriteLine("Аргумент x не соответствует ожидаемому типу.");
             return 0;

@@ -134,6 +134,8 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin.Tests {
     [Theory]
     [InlineData("delete-item 1 Mistake wrong dish", "BeforeDeletePrintedItems", 300, "Deleting a printed item",
       "Item: Soup × 2, sum 300\nRemoval type: Mistake\nComment: wrong dish", "Item 1 deleted")]
+    [InlineData("delete-modifiers 2 Mistake wrong dish", "BeforeDeletePrintedItems", 0, "Deleting a printed item",
+      "Removal type: Mistake\nComment: wrong dish", "Modifiers of item 2 deleted")]
     [InlineData("delete-order", "BeforeDeleteOrder", 340, "Deleting an order", "Sum: 340 (full: 340)", "Order 42 deleted")]
     [InlineData("cancel-bill", "OrderBillCancelled", 340, "Cancelling a bill", "Sum: 340 (full: 340)", "Bill of order 42 cancelled")]
     [InlineData("storno", "OrderStorned", 340, "Storno of an order", "Sum: 340 (full: 340)", "Order 42 stornoed")]
@@ -141,7 +143,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin.Tests {
       Start();
       plugin.smartLicenseClient.licenseValid = true;
       reply = "approve";
-      Run("order 5 42", "add Soup 2 150", "add Tea 1 40", command);
+      Run("order 5 42", "add Soup 2 150", "add Tea 1 40", "modifier Lemon", command);
       var message = Assert.Single(Published(1));
       Assert.Equal(eventType, (string)message["eventType"]);
       Assert.Equal(sum, (int)message["sum"]);

@@ -18,11 +18,12 @@ using Resto.Front.Api.UI;
 
 namespace FrontHost {
   public class Host: IOperationService, INotificationService, ILog, IViewManager, IRestaurant, ITerminalSettings {
-    const string Usage = "order <table> <number> | add <product> <amount> <price> | delete-item <n> <removal type> [comment]"
+    const string Usage = "order <table> <number> | add <product> <amount> <price> | modifier <product>"
+      + " | delete-item <n> <removal type> [comment] | delete-modifiers <n> <removal type> [comment]"
       + " | delete-order | cancel-bill | storno | menu [n] | closed-order [n] | quit";
 
-    // One named thing of the host: the terminal, its group, the user, a product, a removal type.
-    class Named: ITerminal, ITerminalsGroup, IUser, ICredentials, IProduct, IRemovalType {
+    // One named thing of the host: the terminal, its group, the user, a product or modifier, a removal type.
+    class Named: ITerminal, ITerminalsGroup, IUser, ICredentials, IProduct, IRemovalType, IOrderModifierItem {
       public Guid Id { get; set; }
       public string Name { get; set; }
     }
@@ -36,6 +37,7 @@ namespace FrontHost {
       public decimal Amount { get; set; }
       public decimal Price { get; set; }
       public decimal ResultSum => Amount * Price;
+      public List<IOrderModifierItem> Modifiers { get; } = new List<IOrderModifierItem>();
     }
 
     class Order: IOrder {
@@ -90,9 +92,20 @@ namespace FrontHost {
               Amount = decimal.Parse(words[2], CultureInfo.InvariantCulture), Price = decimal.Parse(words[3], CultureInfo.InvariantCulture) });
             Console.WriteLine($"Item {order.Items.Count} added: {words[1]}");
             break;
+          case "modifier":
+            order.Items.Last().Modifiers.Add(new Named { Id = Guid.NewGuid(), Name = words[1] });
+            Console.WriteLine($"Modifier added: {words[1]}");
+            break;
           case "delete-item":
+          case "delete-modifiers":
             var item = order.Items[int.Parse(words[1]) - 1];
             var deletionMethod = new DeletionMethod { RemovalType = new Named { Name = words[2] }, Comment = string.Join(" ", words.Skip(3)) };
+            if(words[0] == "delete-modifiers") {
+              beforeDeletePrintedItems.OnNext((order, new IOrderRootItem[0], item.Modifiers.ToArray(), deletionMethod, user, this));
+              item.Modifiers.Clear();
+              Console.WriteLine($"Modifiers of item {words[1]} deleted");
+              break;
+            }
             beforeDeletePrintedItems.OnNext((order, new[] { item }, new IOrderModifierItem[0], deletionMethod, user, this));
             order.Items.Remove(item);
             Console.WriteLine($"Item {words[1]} deleted: {item.Product.Name}");
