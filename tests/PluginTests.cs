@@ -126,8 +126,10 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin.Tests {
     [Fact]
     public void ClosedOrderButton_StornoesTheOrder() {
       Start();
+      Console.SetIn(new StringReader("1234\n"));
       Run("order 5 42", "add Soup 2 150", "closed-order", "closed-order 1");
       Assert.Contains("1. Smart Guard", Output);
+      Assert.Contains("[pin] SmartGuard: Enter your PIN to storno the order.", Output);
       Assert.Contains("Order 42 stornoed", Output);
     }
 

@@ -6,6 +6,7 @@ alert-pairing-well = This terminal is paired with SmartGuard.
 notification-wait-approve = { $plugin }: waiting for the administrator's approval…
 alert-operation-cancelled-by-timeout = The operation is cancelled: the administrator did not answer in time.
 alert-operation-cancelled-by-admin = The operation is cancelled by the administrator.
+prompt-storno-pin = Enter your PIN to storno the order.
 
 # Telegram messages of the order events
 tg-message-BeforeDeletePrintedItems = Deleting a printed item

@@ -6,6 +6,7 @@ alert-pairing-well = Этот терминал подключён к SmartGuard.
 notification-wait-approve = { $plugin }: ожидаем подтверждения администратора…
 alert-operation-cancelled-by-timeout = Операция отменена: администратор не ответил вовремя.
 alert-operation-cancelled-by-admin = Операция отменена администратором.
+prompt-storno-pin = Введите свой PIN, чтобы сторнировать заказ.
 
 # Сообщения в Telegram о событиях заказов
 tg-message-BeforeDeletePrintedItems = Удаление напечатанной позиции

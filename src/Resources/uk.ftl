@@ -6,6 +6,7 @@ alert-pairing-well = Цей термінал підключено до SmartGuar
 notification-wait-approve = { $plugin }: очікуємо на підтвердження адміністратора…
 alert-operation-cancelled-by-timeout = Операцію скасовано: адміністратор не відповів вчасно.
 alert-operation-cancelled-by-admin = Операцію скасовано адміністратором.
+prompt-storno-pin = Введіть свій PIN, щоб сторнувати замовлення.
 
 # Повідомлення в Telegram про події замовлень
 tg-message-BeforeDeletePrintedItems = Видалення надрукованої позиції

@@ -1,5 +1,5 @@
 // Stand-in for the POS host program, which can't be had here: it implements the stubs/Resto.Front.Api services in
-// memory with a fixed restaurant, terminal, terminals group and user, sets PluginContext, loads the plug-in as the
+// memory with a fixed restaurant, terminal, terminals group and user (PIN 1234), sets PluginContext, loads the plug-in as the
 // real host does and drives it with the commands of Execute, one a line of standard input.
 using System;
 using System.Collections.Generic;
@@ -56,6 +56,7 @@ namespace FrontHost {
     readonly Named terminal = new Named { Id = new Guid("6f1c2a7e-3b1d-4c55-9a0e-2d7f4b8e9c01"), Name = "Terminal 1" };
     readonly Named terminalsGroup = new Named { Id = new Guid("0d9e8f7a-6b5c-4d3e-8f21-a0b1c2d3e4f5"), Name = "Main hall" };
     readonly Named user = new Named { Id = Guid.NewGuid(), Name = "Cashier" };
+    const string UserPin = "1234";
     readonly List<(string caption, Action<ValueTuple<IViewManager>> callback)> menuButtons = new List<(string, Action<ValueTuple<IViewManager>>)>();
     readonly List<(string caption, Action<(IViewManager, IOrder)> callback)> closedOrderButtons = new List<(string, Action<(IViewManager, IOrder)>)>();
     readonly Subject<(IOrder, IReadOnlyCollection<IOrderRootItem>, IReadOnlyCollection<IOrderModifierItem>, IDeletionMethod, IUser, IViewManager)> beforeDeletePrintedItems
@@ -164,9 +165,10 @@ namespace FrontHost {
       return Disposable.Create(() => closedOrderButtons.Remove(button));
     }
 
-    public ICredentials AuthenticateByPin(string pin) => user;
+    public ICredentials AuthenticateByPin(string pin) => pin == UserPin ? user : null;
 
     public void StornoOrder(IOrder order, ICredentials credentials) {
+      if(credentials == null) throw new UnauthorizedAccessException("wrong PIN");
       Console.WriteLine($"Order {order.Number} stornoed");
       orderStorned.OnNext((order, Guid.NewGuid(), user));
     }
@@ -189,6 +191,12 @@ namespace FrontHost {
     public void Error(string message) => Console.WriteLine("[log error] " + message);
 
     public void ShowOkPopup(string title, string message) => Console.WriteLine($"[popup] {title}: {message}");
+
+    // The PIN is the next line of standard input.
+    public string ShowPinPopup(string title, string message) {
+      Console.WriteLine($"[pin] {title}: {message}");
+      return Console.ReadLine();
+    }
 
     public string IikoUid => "a3f5c2d1-7b8e-4f60-9c1d-2e3f4a5b6c7d";
     public int CrmId => 1001;

@@ -28,6 +28,7 @@ namespace Resto.Front.Api {
   public interface IOperationService {
     IDisposable AddButtonToPluginsMenu(string caption, Action<ValueTuple<IViewManager>> callback);
     IDisposable AddButtonToClosedOrderScreen(string caption, Action<(IViewManager viewManager, IOrder order)> callback, string iconGeometry);
+    // The credentials of the user with this PIN; null where no user has it.
     ICredentials AuthenticateByPin(string pin);
     void StornoOrder(IOrder order, ICredentials credentials);
     IRestaurant GetHostRestaurant();
@@ -133,5 +134,7 @@ namespace Resto.Front.Api.Data.Security {
 namespace Resto.Front.Api.UI {
   public interface IViewManager {
     void ShowOkPopup(string title, string message);
+    // The PIN that the user enters.
+    string ShowPinPopup(string title, string message);
   }
 }
