@@ -22,7 +22,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
     }
 
     public void Dispose() {
-
+      subscriptions.Dispose();
     }
   }
 }

@@ -46,7 +46,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
     }
 
     public void Dispose() {
-      
+      subscriptions.Dispose();
     }
   }
 }

@@ -115,6 +115,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
     private string companyOrgId;
 
     private Thread threadInterval;
+    private readonly ManualResetEvent stopped = new ManualResetEvent(false);
 
     private SmartGuardPlugin plugin;
 
@@ -143,8 +144,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
     }
 
     public void OnThreadInterval() {
-      while(true) {
-        Thread.Sleep(SMARTGUARD_CHECK_INTERVAL * 1000);
+      while(!stopped.WaitOne(SMARTGUARD_CHECK_INTERVAL * 1000)) {
         companyConfigurationRequest();
       }
     }
@@ -176,7 +176,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
     }
 
     public void Dispose() {
-
+      stopped.Set();
     }
   }
 }

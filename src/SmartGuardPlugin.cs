@@ -87,6 +87,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
         private string[] LOCALES = new string[] { "en", "uk", "ru" };
         private string locale = Properties.Settings.Default.DEFAULT_LOCALE;
         private readonly AutoResetEvent keepAliveEvent = new AutoResetEvent(false);
+        private volatile bool disposed;
 
         public SmartGuardPlugin()
         {
@@ -129,7 +130,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
             opts.PingInterval = 5000;   // Ping сервер каждые 5 сек
             opts.Timeout = 2000;        // Таймаут на подключение
 
-            while (true)
+            while (!disposed)
             {
                 try
                 {
@@ -165,6 +166,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
                     PluginContext.Log.Info("NATS подключён и подписка активна.");
 
                     this.keepAliveEvent.WaitOne();
+                    natsConnection.Close();
                 }
                 catch (NATSConnectionException ex)
                 {
@@ -569,7 +571,10 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
 
         public void Dispose()
         {
-            subscriptions.Clear();
+            while (subscriptions.Count > 0) subscriptions.Pop().Dispose();
+            smartGuardClient.Dispose();
+            disposed = true;
+            keepAliveEvent.Set();
         }
     }
 

@@ -51,6 +51,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin.Tests {
     }
 
     public void Dispose() {
+      plugin?.Dispose();
       nats.Close();
     }
 
@@ -60,6 +61,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin.Tests {
 
     // Starts the plug-in in a new host, once the server pairs pairedOcid with a company of these events.
     void Start(string events = "{}", string culture = "en-US", string pairedOcid = Ocid) {
+      plugin?.Dispose();
       var company = JObject.Parse("{ id: 7, title: 'Test Cafe', TgChatId: 42, Events: { BeforeDeletePrintedItems: {},"
         + " BeforeDeleteOrder: {}, OrderStorned: {}, OrderBillCancelled: {} } }");
       ((JObject)company["Events"]).Merge(JObject.Parse(events));
@@ -131,6 +133,24 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin.Tests {
       Assert.Contains("1. Smart Guard", Output);
       Assert.Contains("[pin] SmartGuard: Enter your PIN to storno the order.", Output);
       Assert.Contains("Order 42 stornoed", Output);
+    }
+
+    [Fact]
+    public void Quit_ReleasesTheButtonsTheEventsThePollingAndNats() {
+      Start();
+      plugin.smartLicenseClient.licenseValid = true;
+      Run("order 5 42", "quit");
+      lock(console) output.GetStringBuilder().Clear();
+      Thread.Sleep(6000);
+      nats.Publish("smartguard." + new Host().GetHostTerminal().Id, Encoding.UTF8.GetBytes("approve"));
+      Run("menu", "closed-order", "storno");
+      Thread.Sleep(500);
+      Assert.Empty(published);
+      Assert.Contains("Order 42 stornoed", Output);
+      // No button, no request to the SmartGuard server, no message from NATS nor a new connection.
+      Assert.DoesNotContain("Smart", Output);
+      Assert.DoesNotContain("POST", Output);
+      Assert.DoesNotContain("[log", Output);
     }
 
     [Theory]

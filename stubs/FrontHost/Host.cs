@@ -212,7 +212,7 @@ namespace FrontHost {
       string line;
       while((line = Console.ReadLine()) != null && host.Execute(line)) {
       }
-      // The plug-in's threads don't end by themselves; the host program ends them with its process.
+      // The host program ends its process, with whatever a plug-in still runs, as at the end of input without quit.
       Environment.Exit(0);
     }
   }
