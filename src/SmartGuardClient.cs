@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 
 using Resto.Front.Api;
 using Newtonsoft.Json;
@@ -134,7 +135,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
 
       companyClientId = PluginContext.Operations.GetHostRestaurant().IikoUid;
       companyOrgId = PluginContext.Operations.GetHostRestaurant().CrmId.ToString();
-      companyConfigurationRequest();
+      _ = companyConfigurationRequest();
 
       // Сформировать запросы на конфигурацию
 
@@ -145,11 +146,11 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
 
     public void OnThreadInterval() {
       while(!stopped.WaitOne(SMARTGUARD_CHECK_INTERVAL * 1000)) {
-        companyConfigurationRequest();
+        companyConfigurationRequest().Wait();
       }
     }
 
-    public async void companyConfigurationRequest() {
+    public async Task companyConfigurationRequest() {
 
       String url = $"{SMARTGUARD_API_URL}/company-configuration/{SMARTGUARD_API_TOKEN}";
 

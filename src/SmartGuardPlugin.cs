@@ -239,6 +239,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
 
                 string json;
                 byte[] bytes;
+                if (ifSyrveManagedEvents) managedEventStatus = EventStatus.Wait;
                 try
                 {
                     json = JsonConvert.SerializeObject(message);
@@ -257,13 +258,12 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
                     
                     // ждём в цикле подтверждения от NATS-клиента
                     int OPERATION_CONFIRM_TIMEOUT = 600;
-                    managedEventStatus = EventStatus.Wait;
                     for (int i = 0; i < OPERATION_CONFIRM_TIMEOUT; i++)
                     {
                         Thread.Sleep(OPERATION_CONFIRM_CHECK_INTERVAL_MS);
                         if (managedEventStatus == EventStatus.Approved || managedEventStatus == EventStatus.Canceled) break;
                     }
-                    PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
+                    if (managedEventStatus == EventStatus.Approved) PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
                     switch (managedEventStatus)
                     {
                         case EventStatus.Approved:

@@ -43,8 +43,6 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin.Tests {
         var message = JObject.Parse(Encoding.UTF8.GetString(args.Message.Data));
         lock(published) published.Add(message);
         if(reply != null && (bool?)message["isManaged"] == true && !(bool)message["writeToJournalOnly"]) {
-          // The plug-in starts to wait only after it has published; a person answers later than that.
-          Thread.Sleep(300);
           nats.Publish("smartguard." + message["terminalId"], Encoding.UTF8.GetBytes(reply));
         }
       });
