@@ -87,7 +87,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
         set;
       } = true;
       [JsonProperty("approve_timeout")]
-      public Boolean AppropveTimeout {
+      public Boolean ApproveTimeout {
         get;
         set;
       } = false;

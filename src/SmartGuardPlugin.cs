@@ -356,9 +356,9 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
             switch (eventType)
             {
                 case "BeforeDeletePrintedItems":
-                    return smartGuardClient.companyConfiguration.Company.Events.BeforeDeletePrintedItems.AppropveTimeout;
+                    return smartGuardClient.companyConfiguration.Company.Events.BeforeDeletePrintedItems.ApproveTimeout;
                 case "BeforeDeleteOrder":
-                    return smartGuardClient.companyConfiguration.Company.Events.BeforeDeleteOrder.AppropveTimeout;
+                    return smartGuardClient.companyConfiguration.Company.Events.BeforeDeleteOrder.ApproveTimeout;
                 default:
                     return false;
             }
