@@ -101,8 +101,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
             {
                 locale = hostTerminalCulture;
             }
-            Fluent.Net.MessageContext mesages = GetMessages(this.locale);
-            this.l10n = new TranslationService(new Fluent.Net.MessageContext[] { mesages });
+            this.l10n = new TranslationService(new MessageContext[] { GetMessages(this.locale) });
 
             smartLicenseClient = new SmartLicenseClient(this);
             smartGuardClient = new SmartGuardClient(this);
