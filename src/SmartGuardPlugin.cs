@@ -256,8 +256,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
                     PluginContext.Operations.AddWarningMessage(l10n.GetString("notification-wait-approve", TranslationService.Args("plugin", PLUGIN_NAME)), PLUGIN_NAME);
                     
                     // ждём в цикле подтверждения от NATS-клиента
-                    int OPERATION_CONFIRM_TIMEOUT = 600;
-                    for (int i = 0; i < OPERATION_CONFIRM_TIMEOUT; i++)
+                    for (int i = 0; i < OPERATION_CONFIRM_TIMEOUT_SECONDS * 1000 / OPERATION_CONFIRM_CHECK_INTERVAL_MS; i++)
                     {
                         Thread.Sleep(OPERATION_CONFIRM_CHECK_INTERVAL_MS);
                         if (managedEventStatus == EventStatus.Approved || managedEventStatus == EventStatus.Canceled) break;
