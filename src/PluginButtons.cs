@@ -18,7 +18,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
 
       subscriptions.Add(
         PluginContext.Operations.AddButtonToPluginsMenu(
-          plugin.l10n.GetString("btn-pairing-code", TranslationService.Args("plugin", "SmartGuard")),
+          plugin.l10n.GetString("btn-pairing-code", TranslationService.Args("plugin", SmartGuardPlugin.PLUGIN_NAME)),
           (x) => {
 
             String message = null;
@@ -37,7 +37,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin {
             }
 
             x.Item1.ShowOkPopup(
-              "SmartGuard",
+              SmartGuardPlugin.PLUGIN_NAME,
               message
             );
           }
