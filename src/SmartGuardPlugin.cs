@@ -193,12 +193,12 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
 
         public void ProcessEvent(string eventType, Object x)
         {
-            bool ifSyrveEvents = SyrveEvents.Contains(eventType);
-            bool ifSyrveManagedEvents = SyrveManagedEvents.Contains(eventType);
+            bool isSyrveEvent = SyrveEvents.Contains(eventType);
+            bool isManagedEvent = SyrveManagedEvents.Contains(eventType);
             if (!smartLicenseClient.licenseValid || !this.isEventEnabled(eventType)) return;
             bool writeToJournalOnly = this.isEventWriteToJournalOnly(eventType);
 
-            if (ifSyrveEvents)
+            if (isSyrveEvent)
             {
                 var message = new NATSEventMessage
                 {
@@ -207,7 +207,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
                     companyOcid = smartGuardClient.composeOCID(),
                     terminalId = TERMINAL.Id.ToString(),
                     eventType = eventType,
-                    isManaged = ifSyrveManagedEvents,
+                    isManaged = isManagedEvent,
                     telegramChatId = smartGuardClient.companyConfiguration.Company.TgChatId,
                     writeToJournalOnly = writeToJournalOnly
                 };
@@ -238,7 +238,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
 
                 string json;
                 byte[] bytes;
-                if (ifSyrveManagedEvents) managedEventStatus = EventStatus.Wait;
+                if (isManagedEvent) managedEventStatus = EventStatus.Wait;
                 try
                 {
                     json = JsonConvert.SerializeObject(message);
@@ -251,7 +251,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
                 }
 
                 // Если событие в SmartGuard+ отмечено как управляемое и отправка уведомлений в TG не выключена
-                if (ifSyrveManagedEvents && !writeToJournalOnly)
+                if (isManagedEvent && !writeToJournalOnly)
                 {
                     PluginContext.Operations.AddWarningMessage(l10n.GetString("notification-wait-approve", TranslationService.Args("plugin", PLUGIN_NAME)), PLUGIN_NAME);
                     
@@ -364,21 +364,21 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
 
         public (Object details, string message) ComposeTgData_BeforeDeletePrintedItems(Object x)
         {
-            if (x is OrderDeletePrintedItemsArgs EventArgs)
+            if (x is OrderDeletePrintedItemsArgs eventArgs)
             {
-                var orderItems = EventArgs.Item2;
-                var user = EventArgs.Item5;
+                var orderItems = eventArgs.Item2;
+                var user = eventArgs.Item5;
                 var item = orderItems.OfType<IOrderProductItem>().FirstOrDefault();
-                var deletionMethod = EventArgs.Item4;
-                var order = EventArgs.Item1;
+                var deletionMethod = eventArgs.Item4;
+                var order = eventArgs.Item1;
                 var details = new
                 {
                     companyTitle = smartGuardClient.companyConfiguration.Company.title,
                     terminalsGroup = TERMINALS_GROUP.Name,
                     terminal = TERMINAL.Name,
                     user = user.Name,
-                    table = EventArgs.Item1.Tables[0].Number,
-                    order = EventArgs.Item1.Number,
+                    table = order.Tables[0].Number,
+                    order = order.Number,
                     comment = deletionMethod.Comment,
                     removalType = deletionMethod.RemovalType.Name,
                     itemName = item?.Product.Name,
@@ -406,10 +406,10 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
         }
         public (Object details, string message) ComposeTgData_BeforeDeleteOrder(Object x)
         {
-            if (x is UIEventArgs EventArgs)
+            if (x is UIEventArgs eventArgs)
             {
-                var order = EventArgs.Item1;
-                var user = EventArgs.Item2;
+                var order = eventArgs.Item1;
+                var user = eventArgs.Item2;
                 var details = new
                 {
                     companyTitle = smartGuardClient.companyConfiguration.Company.title,
@@ -437,10 +437,10 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
         }
         public (Object details, string message) ComposeTgData_OrderStorned(Object x)
         {
-            if (x is OrderStornoArgs EventArgs)
+            if (x is OrderStornoArgs eventArgs)
             {
-                var order = EventArgs.Item1;
-                var user = EventArgs.Item3;
+                var order = eventArgs.Item1;
+                var user = eventArgs.Item3;
                 var details = new
                 {
                     companyTitle = smartGuardClient.companyConfiguration.Company.title,
@@ -468,10 +468,10 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
         }
         public (Object details, string message) ComposeTgData_OrderBillCancelled(Object x)
         {
-            if (x is OrderBillCancelledArgs EventArgs)
+            if (x is OrderBillCancelledArgs eventArgs)
             {
-                var order = EventArgs.Item1;
-                var user = EventArgs.Item2;
+                var order = eventArgs.Item1;
+                var user = eventArgs.Item2;
                 var details = new
                 {
                     companyTitle = smartGuardClient.companyConfiguration.Company.title,
@@ -500,19 +500,19 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
         
         public decimal GetEventSum_BeforeDeletePrintedItems(Object x)
         {
-            if (x is OrderDeletePrintedItemsArgs EventArgs)
+            if (x is OrderDeletePrintedItemsArgs eventArgs)
             {
-                var orderItems = EventArgs.Item2.OfType<IOrderProductItem>().FirstOrDefault();
-                return orderItems?.ResultSum ?? 0;
+                var item = eventArgs.Item2.OfType<IOrderProductItem>().FirstOrDefault();
+                return item?.ResultSum ?? 0;
             }
             Console.WriteLine("Аргумент x не соответствует ожидаемому типу.");
             return 0;
         }
         public decimal GetEventSum_BeforeDeleteOrder(Object x)
         {
-            if (x is UIEventArgs EventArgs)
+            if (x is UIEventArgs eventArgs)
             {
-                var order = EventArgs.Item1;
+                var order = eventArgs.Item1;
                 return order.ResultSum;
             }
             Console.WriteLine("Аргумент x не соответствует ожидаемому типу.");
@@ -520,9 +520,9 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
         }
         public decimal GetEventSum_OrderStorned(Object x)
         {
-            if (x is OrderStornoArgs EventArgs)
+            if (x is OrderStornoArgs eventArgs)
             {
-                var order = EventArgs.Item1;
+                var order = eventArgs.Item1;
                 return order.ResultSum;
             }
             Console.WriteLine("Аргумент x не соответствует ожидаемому типу.");
@@ -530,9 +530,9 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
         }
         public decimal GetEventSum_OrderBillCancelled(Object x)
         {
-            if (x is OrderBillCancelledArgs EventArgs)
+            if (x is OrderBillCancelledArgs eventArgs)
             {
-                var order = EventArgs.Item1;
+                var order = eventArgs.Item1;
                 return order.ResultSum;
             }
             Console.WriteLine("Аргумент x не соответствует ожидаемому типу.");
