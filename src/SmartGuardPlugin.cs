@@ -135,7 +135,7 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
                 {
                     PluginContext.Log.Info("Подключаюсь к NATS...");
                     natsConnection = natsConnectionFactory.CreateConnection(opts);
-                    string askTopic = $"{NATS_TOPIC_PREFIX}.{TERMINAL.Id.ToString()}";
+                    string askTopic = $"{NATS_TOPIC_PREFIX}.{TERMINAL.Id}";
                     IAsyncSubscription sub = natsConnection.SubscribeAsync(askTopic);
 
                     // Обработка входящих сообщений
