@@ -261,10 +261,10 @@ namespace RenviNo.SyrvePOS.SmartGuardPlugin
                         Thread.Sleep(OPERATION_CONFIRM_CHECK_INTERVAL_MS);
                         if (managedEventStatus == EventStatus.Approved || managedEventStatus == EventStatus.Canceled) break;
                     }
-                    if (managedEventStatus == EventStatus.Approved) PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
                     switch (managedEventStatus)
                     {
                         case EventStatus.Approved:
+                            PluginContext.Operations.AuthenticateByPin("PIN_PLACEHOLDER");
                             return;
                         case EventStatus.Wait:
                             try
